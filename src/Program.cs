@@ -307,3 +307,24 @@ static class AutoSyncTests {
   public void Dispose(){ Engine.Dispose(); Guard.Dispose(); }
  }
 }
+
+static class Program {
+ /// <summary>
+ /// A second start only signals the named handle, which makes the running window show itself.
+ /// </summary>
+ [STAThread]
+ static int Main(string[] args){
+  string flag=args.Length>0?args[0]:"";
+  if(flag=="--selftest") return Test.Lauf();
+  if(flag=="--uitest") return UiTest.Run();
+  if(flag=="--windows-test") return WindowsTests.Run();
+  if(flag=="--test-game") { Thread.Sleep(Timeout.Infinite); return 0; }
+  bool created;
+  using(EventWaitHandle wait=new EventWaitHandle(false,EventResetMode.AutoReset,"Alritra-SH3-Connector",out created)) {
+   if(!created) { wait.Set(); return 0; }
+   Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
+   Application.Run(new Connector(flag=="--hidden",wait,false));
+  }
+  return 0;
+ }
+}

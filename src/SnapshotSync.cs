@@ -94,6 +94,7 @@ internal sealed class AutoSync : IDisposable {
    if(!source.Free(sample, check)) { Reset(); return; }
    check();
    string packet=source.Capture(sample, check, cancel.Token);
+   packet=CrewPortraits.Enrich(packet, cfg.PortraitRoot, cfg.PortraitMap, check, cancel.Token);
    string hash=Daten.Hash(Encoding.UTF8.GetBytes(packet));
    CancellationToken upload=cancel.Token;
    // An identical packet counts as a success without being sent.
