@@ -57,7 +57,8 @@ internal static class BrowserLogin
                           "&challenge=" + challenge;
             // The returnTo parameter carries the escaped path and query of the callback page.
             string url = "https://portal.example/login?returnTo=" + Uri.EscapeDataString(new Uri(mein).PathAndQuery);
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            // Mono on Linux no longer hands a URL to the desktop's opener, so xdg-open is called there.
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", url) : new ProcessStartInfo(url) { UseShellExecute = true });
 
             // A single ten-minute budget covers both the waits for a connection and the reads.
             Stopwatch total = Stopwatch.StartNew();
