@@ -27,9 +27,15 @@ internal sealed class WindowsGameProcesses {
   Process[] all = new Process[0];
   try {
    all = Process.GetProcesses();
-   return all.Any(p => Matches(p.ProcessName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? p.ProcessName : p.ProcessName + ".exe")) ? GameState.Running : GameState.Stopped;
+   return all.Select(Name).Any(n => Matches(n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? n : n + ".exe")) ? GameState.Running : GameState.Stopped;
   } catch (Exception) { return GameState.Unknown; }
   finally { foreach (Process p in all) p.Dispose(); }
+ }
+ /// <summary>
+ /// Mono reads the name only when asked; a process that ended since the list was taken is not the game.
+ /// </summary>
+ static string Name(Process p) {
+  try { return p.ProcessName; } catch (InvalidOperationException) { return ""; } catch (ArgumentException) { return ""; }
  }
 }
 
