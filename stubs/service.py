@@ -71,6 +71,8 @@ def store(email, body):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keeps connections open like the online service; every answer has its Content-Length
+
     def answer(self, status, body):
         data = json.dumps(body).encode()
         self.send_response(status)
