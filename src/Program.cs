@@ -246,9 +246,9 @@ static class AutoSyncTests {
    SourceManifest manifest=safe.Inspect(save,noCheck);
    string json=safe.Capture(manifest,noCheck,CancellationToken.None);
    // The packet must hold the file contents with paths relative to the save root, such as
-   // 0/crew_config_saved.cfg, and never the absolute root.
+   // 0/crew_config_saved.cfg, and never the absolute root, neither plain nor JSON-escaped.
    Check(json.Contains("Hans") && json.Contains("Otto") && json.Contains("Realism") && json.Contains("0/crew_config_saved.cfg"),"Snapshot lost crew/realism");
-   Check(!json.Contains(root),"Uploaded absolute paths");
+   Check(!json.Contains(root) && !json.Contains(Daten.Json.Serialize(root).Trim('"')),"Uploaded absolute paths");
    Check(hashes.SequenceEqual(originals.Select(f=>Daten.Hash(File.ReadAllBytes(f)))) && stamps.SequenceEqual(originals.Select(File.GetLastWriteTimeUtc)),"Originals changed");
    // A check that throws on its fifth call must abort Capture partway through.
    int checks=0; Action cancelLater=delegate { if(++checks>4) throw new OperationCanceledException(); };

@@ -61,8 +61,9 @@ internal static class WindowsTests {
       foreach (Process instance in instances) {
         if (instance != null) { try { if (!instance.HasExited) { instance.Kill(); instance.WaitForExit(3000); } } catch (Exception) {} instance.Dispose(); }
       }
-      // An IOException during cleanup is ignored so it cannot replace the returned result.
-      try { Directory.Delete(directory, true); } catch (IOException) {}
+      // An IOException or a denied access (a copy still locked) during cleanup is ignored so it
+      // cannot replace the returned result.
+      try { Directory.Delete(directory, true); } catch (IOException) {} catch (UnauthorizedAccessException) {}
     }
   }
 }
