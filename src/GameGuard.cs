@@ -49,6 +49,10 @@ internal sealed class GameGuard : IDisposable {
   lock (gate) if (!watching) { watching = true; watch.Change(1000, 1000); }
   if (Dangerous || generation != Epoch) throw new OperationCanceledException("Spiel läuft oder wurde neu gestartet.");
  }
+ /// <summary>
+ /// Ends the open pass and its watch. The engine calls it after a failed pass as well; the guard
+ /// keeps no result, the engine's back-off does.
+ /// </summary>
  public void CommitSuccess() { lock (gate) { watching = false; watch.Change(Timeout.Infinite, Timeout.Infinite); } }
  public void Dispose() { watch.Dispose(); }
 }
