@@ -23,9 +23,9 @@ internal class Test {
  internal static int Lauf() {
   string root = Path.Combine(Path.GetTempPath(), "ff-sh3-" + Guid.NewGuid().ToString("N"));
   try {
-   Check("1.8.87-N.D-H.S-V.22" == "1.8.87-N.D-H.S-V." + 22);
-   Check("1.8.87.22" == "1.8.87." + 22);
-   Check(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() == "1.8.87.22");
+   Check(ConnectorVersion.Display == "1.8.87-N.D-H.S-V." + ConnectorVersion.Build);
+   Check(ConnectorVersion.Technical == "1.8.87." + ConnectorVersion.Build);
+   Check(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() == ConnectorVersion.Technical);
    string careers = Path.Combine(root, "OneDrive", "Dokumente", "VOK", "data", "cfg", "Careers"),
           kaeptn = Path.Combine(careers, "Käptn"), polle = Path.Combine(careers, "Polle");
    Directory.CreateDirectory(kaeptn); Directory.CreateDirectory(polle);

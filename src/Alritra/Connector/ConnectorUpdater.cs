@@ -36,7 +36,7 @@ namespace Alritra.Connector
 
         internal static bool IsNewer(Dictionary<string, object> release)
         {
-            return Target(release) > new Version("1.8.87.22");
+            return Target(release) > new Version(ConnectorVersion.Technical);
         }
 
         internal static void Validate(Dictionary<string, object> r)
@@ -155,7 +155,7 @@ namespace Alritra.Connector
                 { "download_url", "https://media.base44.com/files/public/YOUR_APP_ID/update.zip" },
                 { "sha256", new string('a', 64) }, { "package_size", 6000000 }};
             Validate(release); if (!IsNewer(release)) throw new Exception("new update ignored");
-            release["version"] = "1.8.87.22"; if (IsNewer(release)) throw new Exception("same version update");
+            release["version"] = ConnectorVersion.Technical; if (IsNewer(release)) throw new Exception("same version update");
             release["version"] = "1.6.0.16"; if (IsNewer(release)) throw new Exception("downgrade allowed");
             // Each URL breaks one rule: plain http, another host, another path. Validate must
             // throw IOException for each; the "unsafe update accepted" exception is not caught and
