@@ -28,7 +28,7 @@ internal static class PacketTransportTests {
   string wire = PacketTransport.Encode(over, false, CancellationToken.None);
   Check(Encoding.UTF8.GetByteCount(wire) < limit);
   Check(wire == PacketTransport.Encode(over, true, CancellationToken.None));
-  Dictionary<string, object> envelope = (Dictionary<string, object>)Daten.Json.Deserialize<Dictionary<string, object>>(wire);
+  Dictionary<string, object> envelope = Daten.Json.Deserialize<Dictionary<string, object>>(wire);
   // The "bytes" field records the uncompressed UTF-8 size, here 8388609.
   Check((string)envelope["schema"] == "alritra.sh3.gzip.v1" && (int)envelope["bytes"] == limit + 1);
   using (MemoryStream input = new MemoryStream(Convert.FromBase64String((string)envelope["gzip"])))

@@ -113,18 +113,16 @@ static class AutoSyncTests {
   }
 
   using(Rig rig=new Rig()) {
-   AutoSync engine=rig.Engine;
    // With sync disabled and no manual request, each step resets before any inspection.
    SyncSettings off=new SyncSettings(); off.Root="root"; off.Token="t"; off.Enabled=false;
-   engine.Configure(off);
+   rig.Engine.Configure(off);
    rig.Stable();
    Check(rig.Source.Inspects==0, "Disabled sync reads files");
    // An already cancelled lifetime token is linked into the pass, which must end before Inspect.
    using(CancellationTokenSource quit=new CancellationTokenSource()) {
     quit.Cancel();
-    AutoSync stopped=rig.Engine;
     SyncSettings on=new SyncSettings(); on.Root="root"; on.Token="t"; on.Enabled=true;
-    stopped.Configure(on);
+    rig.Engine.Configure(on);
     rig.Engine.Step(quit.Token).GetAwaiter().GetResult();
     Check(rig.Source.Inspects==0, "Shutdown reads files");
    }

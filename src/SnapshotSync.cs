@@ -96,11 +96,10 @@ internal sealed class AutoSync : IDisposable {
    string packet=source.Capture(sample, check, cancel.Token);
    packet=CrewPortraits.Enrich(packet, cfg.PortraitRoot, cfg.PortraitMap, check, cancel.Token);
    string hash=Daten.Hash(Encoding.UTF8.GetBytes(packet));
-   CancellationToken upload=cancel.Token;
    // An identical packet counts as a success without being sent.
    if(hash==confirmedHash) { guard.CommitSuccess(); Reset(); nextRun=time+300000; failures=0; Interlocked.Exchange(ref manualPending,0); return; }
    check();
-   await send(packet, cfg.Token, upload).ConfigureAwait(false);
+   await send(packet, cfg.Token, cancel.Token).ConfigureAwait(false);
    // This check makes an upload that finishes after a game restart or a reconfiguration leave no
    // persisted hash.
    check();
