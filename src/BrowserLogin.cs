@@ -53,10 +53,10 @@ internal static class BrowserLogin
         try
         {
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            string mein = "https://portal.example/mein-uboot/bugtorpedoraum?sh3connect=1&port=" + port + "&state=" + state +
-                          "&challenge=" + challenge;
+            string returnPage = "https://portal.example/mein-uboot/bugtorpedoraum?sh3connect=1&port=" + port + "&state=" + state +
+                                "&challenge=" + challenge;
             // The returnTo parameter carries the escaped path and query of the callback page.
-            string url = "https://portal.example/login?returnTo=" + Uri.EscapeDataString(new Uri(mein).PathAndQuery);
+            string url = "https://portal.example/login?returnTo=" + Uri.EscapeDataString(new Uri(returnPage).PathAndQuery);
             // Mono on Linux no longer hands a URL to the desktop's opener, so xdg-open is called there.
             Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", url) : new ProcessStartInfo(url) { UseShellExecute = true });
 
@@ -97,19 +97,19 @@ internal static class BrowserLogin
                             !Array.Exists(lines, x => x.Equals("Host: 127.0.0.1:" + port, StringComparison.OrdinalIgnoreCase)))
                             continue;
 
-                        NameValueCollection response = HttpUtility.ParseQueryString(start[1].Substring("/alritra?".Length));
-                        if (response["state"] != state) continue;
-                        string code = response["code"];
-                        bool stopped = response["cancel"] == "1";
+                        NameValueCollection query = HttpUtility.ParseQueryString(start[1].Substring("/alritra?".Length));
+                        if (query["state"] != state) continue;
+                        string code = query["code"];
+                        bool stopped = query["cancel"] == "1";
                         // Unless the request cancels, the code must be exactly 32 uppercase hex
                         // characters, so lowercase hex is rejected.
                         if (!stopped && !Regex.IsMatch(code ?? "", "^[0-9A-F]{32}$")) continue;
-                        byte[] done = Encoding.UTF8.GetBytes(
+                        byte[] reply = Encoding.UTF8.GetBytes(
                             "HTTP/1.1 200 OK\r\nContent-Type: text/plain; charset=utf-8\r\nCache-Control: no-store\r\nReferrer-Policy: no-referrer\r\nConnection: close\r\n\r\n" +
                             "Zum Alritra-Connector zurückkehren. Dort erscheint das Ergebnis.");
                         // The reply is written before the method returns or throws, so the browser
                         // shows the page in both cases.
-                        stream.Write(done, 0, done.Length);
+                        stream.Write(reply, 0, reply.Length);
                         // A cancel from the browser ends the method as a cancellation rather than
                         // a timeout.
                         if (stopped) throw new OperationCanceledException("Verbindung abgebrochen.");

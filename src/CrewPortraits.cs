@@ -185,7 +185,7 @@ internal static class CrewPortraits {
   using(var bmp=new Bitmap(w,h,PixelFormat.Format32bppArgb)){int i=0;while(i<n){if(check!=null&&(i&4095)==0)check();int run=1;bool rle=false;
    // RLE packet header: the low 7 bits plus 1 give the run length, and the high bit means one
    // pixel is repeated instead of run literal pixels, so 0x81 means two copies of one pixel.
-   if(b[2]==10){if(pos>=b.Length)throw new IOException("TGA-RLE unvollständig.");int h2=b[pos++];run=(h2&0x7F)+1;rle=(h2&0x80)!=0;}
+   if(b[2]==10){if(pos>=b.Length)throw new IOException("TGA-RLE unvollständig.");int header=b[pos++];run=(header&0x7F)+1;rle=(header&0x80)!=0;}
    // Rejects a run that passes the pixel count or a read past the buffer before any pixel of that
    // run is written.
    if(run>n-i||pos+(rle?bpp:run*bpp)>b.Length)throw new IOException("TGA-Pixeldaten unvollständig.");

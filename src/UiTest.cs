@@ -89,8 +89,8 @@ internal class UiTest {
             // The image-ack file alone must not confirm anything. Once the packet-ack file holds
             // the hash of the exact current payload, the set contains test-image-hash.
             Check(Call(form, "ConfirmedPortraitHashes") == null, "asset cache must not confirm a new packet");
-            string legacyAck = Path.Combine(home, "portrait-packet-ack-" + linkHash + ".txt");
-            File.WriteAllText(legacyAck, Daten.Hash(Encoding.UTF8.GetBytes(payload)));
+            string packetAck = Path.Combine(home, "portrait-packet-ack-" + linkHash + ".txt");
+            File.WriteAllText(packetAck, Daten.Hash(Encoding.UTF8.GetBytes(payload)));
             Check(((System.Collections.Generic.HashSet<string>)Call(form, "ConfirmedPortraitHashes")).Contains("test-image-hash"), "current packet ack");
             // One trailing space changes the payload hash, so the stored ack no longer matches and
             // the result is null again.
