@@ -10,10 +10,6 @@ namespace Alritra.Connector
 {
     internal class CommandButton : Button
     {
-        public CommandButton()
-        {
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             using (var background = new SolidBrush(Enabled ? BackColor : Color.FromArgb(24, 35, 43)))
@@ -40,10 +36,6 @@ namespace Alritra.Connector
 
     internal class ReadableCheckBox : CheckBox
     {
-        public ReadableCheckBox()
-        {
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             // The parent's background is used instead of the control's own, so Parent must be set
