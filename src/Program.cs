@@ -31,7 +31,7 @@ static class AutoSyncTests {
   using(Rig rig=new Rig()) {
    // While the game reports Running, 100 steps spanning 500 seconds must neither inspect nor send.
    rig.State=GameState.Running;
-   for(int second=0;second<100;second++) rig.At(second*5000);
+   for(int step=0;step<100;step++) rig.At(step*5000);
    Check(rig.Source.Inspects==0 && rig.Sent==0, "Running game touched source");
    // An unknown game state must block reading just as a running game does.
    rig.State=GameState.Unknown;
